@@ -966,8 +966,9 @@ namespace LocalRatingSystem
             hudStyle.normal.textColor = currentFrameColor;
             
             // The pulse follows the sign of the last change. The sine wave oscillates the colour
-            // while the timer is positive.
+            // while the timer is positive; like the toast's, it counts down only while drawn.
             if (ptsPulseTimer > 0f) hudStyle.normal.textColor = Color.Lerp(currentFrameColor, lastPTSChange > 0 ? Color.green : Color.red, Mathf.Sin(ptsPulseTimer * 10f));
+            if (ptsPulseTimer > 0f) ptsPulseTimer -= Time.deltaTime;
             GUI.Label(ptsRect, ptsStr, hudStyle);
 
             hudStyle.normal.textColor = currentFrameColor;
