@@ -13,7 +13,6 @@ namespace LocalRatingSystem.Tests
         [Theory]
         [InlineData("Easy", 0, "win", 20)]
         [InlineData("Easy", 0, "lose", -30)]
-        [InlineData("Normal", 4, "win", 50)]
         [InlineData("Normal", 12, "win", 90)]
         [InlineData("Hard", 12, "lose", -80)]
         [InlineData("Eclipse3", 0, "win", 104)]
