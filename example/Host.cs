@@ -126,14 +126,21 @@ namespace LocalRatingSystem.Example
             option.ConfigEntry.SetSerializedValue(args.Length > 1 ? args[1] : "");
         }
 
-        /// <summary>One frame, Update then OnGUI, as the engine calls them; then what it drew.</summary>
+        /// <summary>
+        /// One frame as the engine runs it: Update, then OnGUI once for the Layout event and once
+        /// for Repaint; then what Repaint drew.
+        /// </summary>
         private void Frame()
         {
             Time.deltaTime = timeSinceFrame;
             timeSinceFrame = 0f;
-            GUI.Drawn.Clear();
             pluginObject.SendMessage("Update");
-            pluginObject.SendMessage("OnGUI");
+            foreach (var eventType in new[] { EventType.Layout, EventType.Repaint })
+            {
+                GUI.Drawn.Clear();
+                Event.current.type = eventType;
+                pluginObject.SendMessage("OnGUI");
+            }
 
             string? previous = null;
             int repeats = 0;

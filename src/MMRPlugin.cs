@@ -966,9 +966,10 @@ namespace LocalRatingSystem
             hudStyle.normal.textColor = currentFrameColor;
             
             // The pulse follows the sign of the last change. The sine wave oscillates the colour
-            // while the timer is positive; like the toast's, it counts down only while drawn.
+            // while the timer is positive; like the toast's, it counts down only while drawn, once a
+            // frame.
             if (ptsPulseTimer > 0f) hudStyle.normal.textColor = Color.Lerp(currentFrameColor, lastPTSChange > 0 ? Color.green : Color.red, Mathf.Sin(ptsPulseTimer * 10f));
-            if (ptsPulseTimer > 0f) ptsPulseTimer -= Time.deltaTime;
+            if (ptsPulseTimer > 0f && Event.current.type == EventType.Repaint) ptsPulseTimer -= Time.deltaTime;
             GUI.Label(ptsRect, ptsStr, hudStyle);
 
             hudStyle.normal.textColor = currentFrameColor;
@@ -1426,8 +1427,8 @@ namespace LocalRatingSystem
                 toastStyle.normal.background = darkTexture;
             }
             // The toast counts down only while it is drawn, so its 8 s lifetime is measured in
-            // frames actually rendered.
-            toastTimer -= Time.deltaTime;
+            // frames actually rendered: once a frame, in the Repaint event.
+            if (Event.current.type == EventType.Repaint) toastTimer -= Time.deltaTime;
             
             Vector2 textSize = toastStyle.CalcSize(new GUIContent(toastMessage));
             float dialogWidth = Mathf.Max(200f, textSize.x + 60f);

@@ -116,6 +116,8 @@ namespace LocalRatingSystem.Tests
         {
             var game = new Game(developerMode: true);
             Assert.Contains("Not enough coins!", game.Do("scene title", "click Shop", "frame", "click Buy Double PTS (100)", "frame"));
+            game.Do("time 5", "frame");
+            Assert.Contains("Not enough coins!", game.Do("time 2", "frame"));
             game.SetCoins(1000);
             game.Do("click Buy Double PTS (100)", "frame", "click Buy Streak Shield (200)", "frame", "click Buy GREEN - 100", "frame");
             string shop = game.Do("frame");

@@ -138,6 +138,8 @@ namespace LocalRatingSystem.Tests
                 game.Do($"time {seconds}", "frame");
                 return GUI.Drawn.Last(item => item.Text == "Calibration: 9").Color;
             }
+            PtsColor(2.9f);
+            Assert.True(PtsColor(0f).r < 1f);
             Assert.Contains(Enumerable.Range(0, 10).Select(_ => PtsColor(0.05f)), color => color.g == 1f && color.r < 1f);
             PtsColor(5f);
             Assert.Equal(Color.white, PtsColor(0f));

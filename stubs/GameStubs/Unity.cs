@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.SceneManagement), which NuGet does not
 // serve: only the members the plug-in calls, and the few a host sets to drive it (time, keys, the
-// active scene, the screen's size, the button it clicks and the text it types). Nothing is
-// rendered: GUI keeps what each frame drew, so that a host can print or check it.
+// active scene, the screen's size, the GUI event, the button it clicks and the text it types).
+// Nothing is rendered: GUI keeps what each frame drew, so that a host can print or check it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -135,6 +135,15 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => heldKeys.Contains(key) || pressedKeys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => pressedKeys.Contains(key);
+    }
+
+    public enum EventType { Repaint = 7, Layout = 8 }
+
+    /// <summary>The event OnGUI is called for; the host sets its type for each call.</summary>
+    public class Event
+    {
+        public static Event current { get; } = new Event();
+        public EventType type = EventType.Repaint;
     }
 
     public static class Screen
