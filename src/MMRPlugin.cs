@@ -11,8 +11,6 @@ using HarmonyLib;
 using UnityEngine.SceneManagement;
 using System.Linq;
 using System;
-using System.Runtime.CompilerServices;
-using System.Diagnostics.CodeAnalysis;
 
 namespace LocalRatingSystem
 {
@@ -410,7 +408,7 @@ namespace LocalRatingSystem
                 var (_, newRank, _) = GetRankInfo(profile.PTS, profile.IsCalibrating);
                 if (oldRank != newRank)
                 {
-                    try { RoR2.Util.PlaySound("Play_UI_LevelUp", base.gameObject); } catch { }
+                    try { RoR2.Util.PlaySound("Play_UI_LevelUp", gameObject); } catch { }
                 }
             }
 
@@ -1243,7 +1241,7 @@ namespace LocalRatingSystem
                 {
                     profile.RemoveCoins(100);
                     profile.AddDoublePTSBuff();
-                    RoR2.Util.PlaySound("Play_UI_Coin", base.gameObject);
+                    RoR2.Util.PlaySound("Play_UI_Coin", gameObject);
                     ShowMessage(Lang.CurrentLang == 0 ? "Куплен Двойной PTS!" : Lang.CurrentLang == 1 ? "Double PTS bought!" : "已购买双倍PTS！");
                 }
                 else ShowMessage(Lang.T("NoCoins"));
@@ -1256,7 +1254,7 @@ namespace LocalRatingSystem
                 {
                     profile.RemoveCoins(200);
                     profile.AddStreakShieldBuff();
-                    RoR2.Util.PlaySound("Play_UI_Coin", base.gameObject);
+                    RoR2.Util.PlaySound("Play_UI_Coin", gameObject);
                     ShowMessage(Lang.CurrentLang == 0 ? "Куплено Парирование стрика!" : Lang.CurrentLang == 1 ? "Streak Shield bought!" : "已购买连胜护盾！");
                 }
                 else ShowMessage(Lang.T("NoCoins"));
@@ -1298,7 +1296,7 @@ namespace LocalRatingSystem
                             profile.RemoveCoins(kv.Value);
                             profile.UnlockFrame(kv.Key);
                             profile.SetFrame(kv.Key);
-                            RoR2.Util.PlaySound("Play_UI_Coin", base.gameObject);
+                            RoR2.Util.PlaySound("Play_UI_Coin", gameObject);
                             ShowMessage(Lang.T("Bought") + ": " + frameNameDisplay);
                         }
                         else ShowMessage(Lang.T("NoCoins"));
