@@ -364,12 +364,12 @@ namespace LocalRatingSystem
 
             // The stage bonus is 10 PTS per full block of 5 cleared stages, using integer
             // division. For example, 12 stages gives 2 * 10 = 20, and 4 stages gives 0.
-            int streakPTS = isWin ? (run.stageClearCount / 5) * historyPerPage : 0;
+            int stagePTS = isWin ? (run.stageClearCount / 5) * historyPerPage : 0;
             // A win pays (base + stage bonus) times the difficulty and streak multipliers, cast
             // down to int. A loss only scales by difficulty, never by streak. Example: a Normal
             // win with 12 stages cleared and a streak of 5 gives (25 + 20) * 1.0 * 1.2 = 54. A
             // loss on Eclipse 3 gives -(int)(40 * 1.3) = -52.
-            int ptsChange = isWin ? (int)((baseAmount + streakPTS) * diffMult * streakMult) : -(int)(baseLoss * diffMult);
+            int ptsChange = isWin ? (int)((baseAmount + stagePTS) * diffMult * streakMult) : -(int)(baseLoss * diffMult);
             // Double PTS doubles losses as well as wins, because it runs after the sign is
             // applied.
             if (profile.IsDoublePTSActive) ptsChange *= 2;
@@ -869,7 +869,7 @@ namespace LocalRatingSystem
             hudDarkTexture.SetPixel(0, 0, new Color(0f, 0f, 0f, hudBackgroundOpacity.Value));
             hudDarkTexture.Apply();
 
-            string rankStr = GetRankInfo(profile.PTS, profile.IsCalibrating).medalFile;
+            string medalFile = GetRankInfo(profile.PTS, profile.IsCalibrating).medalFile;
             string ptsStr = profile.IsCalibrating ? $"{(profile.HasCalibratedBefore ? Lang.T("Recalibration") : Lang.T("Calibration"))}: {profile.CalibrationGamesLeft}" : $"PTS: {profile.PTS}";
             string streakStr = $"{Lang.T("Streak")}: {profile.Streak}";
 
@@ -915,9 +915,9 @@ namespace LocalRatingSystem
             }
 
             Rect iconRect = new Rect(bgRect.x + padding, bgRect.y + (bgRect.height - miniMedalSize) / 2f, miniMedalSize, miniMedalSize);
-            if (medalTextures.ContainsKey(rankStr) && medalTextures[rankStr] != null)
+            if (medalTextures.ContainsKey(medalFile) && medalTextures[medalFile] != null)
             {
-                GUI.DrawTexture(iconRect, medalTextures[rankStr], ScaleMode.ScaleToFit);
+                GUI.DrawTexture(iconRect, medalTextures[medalFile], ScaleMode.ScaleToFit);
             }
 
             float textX = iconRect.x + iconRect.width + 10f;
@@ -1047,7 +1047,7 @@ namespace LocalRatingSystem
             var (medalFile, rankName, rankColor) = GetRankInfo(profile.PTS, profile.IsCalibrating);
             rankStyle.normal.textColor = rankColor;
 
-            string recalibrationStatus = profile.IsCalibrating ? $"{(profile.HasCalibratedBefore ? Lang.T("Recalibration") : Lang.T("Calibration"))}: {profile.CalibrationGamesLeft}" : $"PTS: {Mathf.RoundToInt(staticPtsDisplay)}";
+            string ptsStr = profile.IsCalibrating ? $"{(profile.HasCalibratedBefore ? Lang.T("Recalibration") : Lang.T("Calibration"))}: {profile.CalibrationGamesLeft}" : $"PTS: {Mathf.RoundToInt(staticPtsDisplay)}";
 
             Rect panel = new Rect(posX.Value, posY.Value, boxWidth.Value, boxHeight.Value);
 
@@ -1121,7 +1121,7 @@ namespace LocalRatingSystem
 
             GUI.Button(streakRect, $"{Lang.T("Streak")}: {profile.Streak}", streakStyle);
 
-            if (GUI.Button(ptsRect, recalibrationStatus, ptsStyle))
+            if (GUI.Button(ptsRect, ptsStr, ptsStyle))
             {
                 // Clicking the PTS row cancels a pending recalibration confirmation.
                 awaitingConfirmation = false;
