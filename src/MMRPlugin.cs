@@ -164,7 +164,7 @@ namespace LocalRatingSystem
 
             if (!Directory.Exists(iconsPath))
             {
-                Logger.LogError($"[LocalRatingSystem] CRITICAL: Icons folder not found! Checked near DLL and all plugins subfolders.");
+                Logger.LogError("[LocalRatingSystem] CRITICAL: Icons folder not found! Checked near DLL and all plugins subfolders.");
             }
             LoadMedals();
             LoadFrames();
@@ -381,7 +381,7 @@ namespace LocalRatingSystem
             {
                 ptsChange *= 2;
                 int newCalib = profile.CalibrationGamesLeft - 1;
-                profile.SetCalibrating(newCalib > 0 ? true : false, newCalib);
+                profile.SetCalibrating(newCalib > 0, newCalib);
             }
             else profile.SetGamesPlayedAfterCalibration(profile.GamesPlayedAfterCalibration + 1);
 
@@ -608,7 +608,7 @@ namespace LocalRatingSystem
             // Removes "body", "_name", hyphens and underscores in any case, then capitalises only
             // the first letter. A prefab name and a display name that differ only in these parts
             // map to the same stats key.
-            string clean = System.Text.RegularExpressions.Regex.Replace(rawName ?? "", @"(?i)(body|_name|-|_)", "").Trim();
+            string clean = System.Text.RegularExpressions.Regex.Replace(rawName, @"(?i)(body|_name|-|_)", "").Trim();
             return clean.Length > 0 ? char.ToUpper(clean[0]) + clean.Substring(1).ToLower() : "Unknown";
         }
 
@@ -795,8 +795,7 @@ namespace LocalRatingSystem
             float width = 360f;
             float y = 150f;
 
-            float screenWidth = Screen.width;
-            float x = screenWidth - width - 20f;
+            float x = Screen.width - width - 20f;
 
             GUIStyle titleStyle = new GUIStyle(tabStyle) { fontSize = 16, normal = { textColor = Color.yellow }, alignment = TextAnchor.MiddleCenter };
             GUI.DrawTexture(new Rect(x - 10, y - 10, width + 20, 30), tabBgTexture);
@@ -855,10 +854,9 @@ namespace LocalRatingSystem
             }
             if (outlineStyle == null) outlineStyle = new GUIStyle(hudStyle);
 
-            float currentFontSize = hudFontSize.Value;
             // An override of 0 falls back to the general HUD font size. The override applies only
             // during calibration.
-            float calibFontSize = (profile.IsCalibrating && calibrationFontSizeOverride.Value > 0) ? calibrationFontSizeOverride.Value : currentFontSize;
+            float calibFontSize = (profile.IsCalibrating && calibrationFontSizeOverride.Value > 0) ? calibrationFontSizeOverride.Value : hudFontSize.Value;
             
             hudStyle.fontSize = (int)calibFontSize;
             outlineStyle.fontSize = (int)calibFontSize;
@@ -875,9 +873,8 @@ namespace LocalRatingSystem
 
             float padding = 8f;
             float miniMedalSize = hudMiniMedalSize.Value;
-            GUIStyle frameStyle = new GUIStyle(hudStyle);
-            float ptsWidth = frameStyle.CalcSize(new GUIContent(ptsStr)).x;
-            float streakWidth = frameStyle.CalcSize(new GUIContent(streakStr)).x;
+            float ptsWidth = hudStyle.CalcSize(new GUIContent(ptsStr)).x;
+            float streakWidth = hudStyle.CalcSize(new GUIContent(streakStr)).x;
             float maxTextWidth = Math.Max(Math.Max(ptsWidth, streakWidth), 150f);
             
             float extraW = profile.IsCalibrating ? calibrationExtraWidth.Value : 0f;
@@ -1072,9 +1069,7 @@ namespace LocalRatingSystem
             }
 
             // Draw progress bar beneath medal
-            var bounds = GetRankBounds(profile.PTS, profile.IsCalibrating);
-            int barMin = bounds.start;
-            int barMax = bounds.end;
+            var (barMin, barMax) = GetRankBounds(profile.PTS, profile.IsCalibrating);
             if (barMax > barMin)
             {
                 // The bar fill is the fraction of the current tier that has been covered. For
