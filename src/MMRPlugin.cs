@@ -19,6 +19,7 @@ namespace LocalRatingSystem
     public class MMRPlugin : BaseUnityPlugin
     {
         private const int requiredGamesForRecalibration = 50;
+        private const int calibrationGames = 10;
         private const float DOUBLE_CLICK_TIME = 0.4f;
         private const int historyPerPage = 10;
 
@@ -272,7 +273,7 @@ namespace LocalRatingSystem
         /// </summary>
         private void ResetToCalibration()
         {
-            profile.SetCalibrating(true, historyPerPage);
+            profile.SetCalibrating(true, calibrationGames);
             profile.SetGamesPlayedAfterCalibration(0);
             staticPtsDisplay = profile.PTS; 
             animStartTime = -1f; 
@@ -359,12 +360,12 @@ namespace LocalRatingSystem
             // The streak multiplier grows by 0.1 per win past the third and caps at 2.0 from the
             // tenth on: a streak of 4 gives 1.1, 7 gives 1.4, 9 gives 1.6, and 10 or more gives
             // 2.0.
-            if (newStreak >= 4 && newStreak < historyPerPage) streakMult = 1f + ((newStreak - 3) * 0.1f);
-            else if (newStreak >= historyPerPage) streakMult = 2.0f;
+            if (newStreak >= 4 && newStreak < 10) streakMult = 1f + ((newStreak - 3) * 0.1f);
+            else if (newStreak >= 10) streakMult = 2.0f;
 
             // The stage bonus is 10 PTS per full block of 5 cleared stages, using integer
             // division. For example, 12 stages gives 2 * 10 = 20, and 4 stages gives 0.
-            int stagePTS = isWin ? (run.stageClearCount / 5) * historyPerPage : 0;
+            int stagePTS = isWin ? (run.stageClearCount / 5) * 10 : 0;
             // A win pays (base + stage bonus) times the difficulty and streak multipliers, cast
             // down to int. A loss only scales by difficulty, never by streak. Example: a Normal
             // win with 12 stages cleared and a streak of 5 gives (25 + 20) * 1.0 * 1.2 = 54. A
@@ -414,7 +415,7 @@ namespace LocalRatingSystem
 
             // Only gains award coins, at one coin per 10 PTS with the remainder dropped; for
             // example, +54 gives 5 coins.
-            if (ptsChange > 0) profile.AddCoins(ptsChange / historyPerPage);
+            if (ptsChange > 0) profile.AddCoins(ptsChange / 10);
 
             // The daily total is reset above before this add whenever the stored date differs from
             // today's local date.
@@ -474,7 +475,7 @@ namespace LocalRatingSystem
         /// </summary>
         private (int start, int end) GetRankBounds(int pts, bool calibrating)
         {
-            if (calibrating) return (0, historyPerPage);
+            if (calibrating) return (0, calibrationGames);
             // Values below 750 still use 500 as the bar's floor. The fill is clamped, so anything
             // under 500 shows as empty.
             if (pts < 750) return (500, 750);
