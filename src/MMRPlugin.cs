@@ -19,7 +19,7 @@ namespace LocalRatingSystem
     public class MMRPlugin : BaseUnityPlugin
     {
         private const int requiredGamesForRecalibration = 50;
-        private const int calibrationGames = 10;
+        internal const int calibrationGames = 10;
         private const float DOUBLE_CLICK_TIME = 0.4f;
         private const int historyPerPage = 10;
 

@@ -23,7 +23,7 @@ namespace LocalRatingSystem
         public int Coins { get; private set; }
         public int Streak { get; private set; }
         public bool IsCalibrating { get; private set; } = true;
-        public int CalibrationGamesLeft { get; private set; } = 10;
+        public int CalibrationGamesLeft { get; private set; } = MMRPlugin.calibrationGames;
         public int GamesPlayedAfterCalibration { get; private set; }
         public bool HasCalibratedBefore { get; private set; }
         public int DailyPTS { get; private set; }
